@@ -35,10 +35,10 @@ internal partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+    internal unsafe static void* __onexitbegin_app_domain;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitend_app_domain;
+    internal unsafe static void* __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal unsafe static void* lockHandle;
@@ -69,7 +69,7 @@ internal partial class Module1
     internal static extern uint _mainCRTStartup();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCP100.dll", ExactSpelling = false, EntryPoint = "?_Xlength_error@std@@YAXPBD@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ThrowLengthError(sbyte* p0);
 
@@ -85,77 +85,77 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void SEC_TRACE(ushort* p0);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCP100.dll", ExactSpelling = false, EntryPoint = "?_Xout_of_range@std@@YAXPBD@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern unsafe void ThrowOutOfRange(sbyte* p0);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "__CxxUnregisterExceptionObject", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "__CxxQueryExceptionSize", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern int __CxxQueryExceptionSize();
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "__CxxDetectRethrow", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern unsafe int __CxxDetectRethrow(void* p0);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "__CxxRegisterExceptionObject", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "__CxxExceptionFilter", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern unsafe void* @new(uint p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "??0exception@std@@QAE@ABV01@@Z", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe std.exception* ConstructException(std.exception* p0, std.exception* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "_CxxThrowException", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void FreeNative(void* p0);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "memmove", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern unsafe void delete(void* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "??1exception@std@@UAE@XZ", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern unsafe void DestroyException(std.exception* p0);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "??0exception@std@@QAE@ABQBD@Z", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern unsafe std.exception* ConstructException(std.exception* p0, sbyte** p1);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("KERNEL32.dll", ExactSpelling = false, EntryPoint = "WideCharToMultiByte", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern unsafe int WideCharToMultiByte(uint p0, uint p1, ushort* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
@@ -166,7 +166,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -175,7 +175,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "_amsg_exit", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern void _amsg_exit(int p0);
 
     [SuppressUnmanagedCodeSecurity]
@@ -183,26 +183,26 @@ internal partial class Module1
     internal static extern void __security_init_cookie();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("KERNEL32.dll", ExactSpelling = false, EntryPoint = "Sleep", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern void Sleep(uint p0);
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "_cexit", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern void _cexit();
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "__FrameUnwindFilter", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("MSVCR100.dll", ExactSpelling = false, EntryPoint = "?terminate@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, SetLastError = true)]
     internal static extern void terminate();
 
-    [DllImport("", ExactSpelling = false, EntryPoint = "", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
+    [DllImport("KERNEL32.dll", ExactSpelling = false, EntryPoint = "LocalFree", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* LocalFree(void* p0);
@@ -217,7 +217,7 @@ internal partial class Module1
         ushort* start;
         IntPtr buffer;
         uint length;
-        buffer = Marshal.StringToCoTaskMemAuto(i_sInput);
+        buffer = Marshal.StringToCoTaskMemUni(i_sInput);
         start = (ushort*)buffer.ToPointer();
         end = start;
         if (*(short*)start != 0)

@@ -1,0 +1,72 @@
+using Xunit;
+
+public unsafe class WideStringTests
+{
+    // The text of a native std::wstring, checked for its zero terminator.
+    internal static string Read(std.h* text)
+    {
+        int size = *(int*)((nint)text + 16);
+        char* data = 8 <= *(int*)((nint)text + 20) ? *(char**)text : (char*)text;
+        Assert.Equal('\0', data[size]);
+        return new string(data, 0, size);
+    }
+
+    [Fact]
+    public void ToWStringKeepsShortTextInPlaceAndLongTextOnTheHeap()
+    {
+        byte* shortBuffer = stackalloc byte[24];
+        byte* longBuffer = stackalloc byte[24];
+        std.h* shortText = Module1.ConstructWString((std.h*)shortBuffer);
+        std.h* longText = Module1.ConstructWString((std.h*)longBuffer);
+        Module1.ToWString("Tür 7", shortText);
+        Module1.ToWString("Haupteingang Gebäude B", longText);
+        Assert.Equal("Tür 7", Read(shortText));
+        Assert.Equal(7, *(int*)(shortBuffer + 20));
+        Assert.Equal("Haupteingang Gebäude B", Read(longText));
+        Assert.Equal(22, *(int*)(longBuffer + 16));
+        Assert.True(*(int*)(longBuffer + 20) >= 22);
+
+        ushort* data = *(ushort**)longText;
+        Assert.True(Module1.IsInsideWString(longText, data + 21));
+        Assert.False(Module1.IsInsideWString(longText, data + 22));
+        Assert.False(Module1.IsInsideWString(shortText, data));
+
+        Module1.DestroyWString(longText);
+        Assert.Equal(7, *(int*)(longBuffer + 20));
+        Assert.Equal("", Read(longText));
+        Module1.DestroyWString(shortText);
+    }
+
+    [Fact]
+    public void CopiesEqualTheirSourceAndGrowAsNeeded()
+    {
+        byte* sourceBuffer = stackalloc byte[24];
+        byte* copyBuffer = stackalloc byte[24];
+        byte* assignedBuffer = stackalloc byte[24];
+        std.h* source = Module1.ConstructWString((std.h*)sourceBuffer);
+        Module1.ToWString("Melder 12", source);
+        std.h* copy = Module1.ConstructWString((std.h*)copyBuffer, source);
+        std.h* assigned = Module1.ConstructWString((std.h*)assignedBuffer);
+        Module1.ToWString("kurz", assigned);
+        Assert.Equal("Melder 12", Read(copy));
+        Assert.Equal("Melder 12", Read(Module1.AssignWString(assigned, source)));
+
+        // from a heap buffer to a larger one
+        Module1.ToWString("Brandmelderzentrale Nord, Linie 4", assigned);
+        Assert.Equal("Brandmelderzentrale Nord, Linie 4", Read(assigned));
+        Module1.DestroyWString(source);
+        Module1.DestroyWString(copy);
+        Module1.DestroyWString(assigned);
+    }
+
+    [Fact]
+    public void AssigningFromInsideItselfKeepsThatPart()
+    {
+        byte* buffer = stackalloc byte[24];
+        std.h* text = Module1.ConstructWString((std.h*)buffer);
+        Module1.ToWString("Zone 3: Treppenhaus", text);
+        Module1.fn(text, *(ushort**)text + 8, 11u);
+        Assert.Equal("Treppenhaus", Read(text));
+        Module1.DestroyWString(text);
+    }
+}
