@@ -3,21 +3,21 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-    internal static bool ed;
+    internal static bool perProcessInitialized;
 
-    internal static bool ee;
+    internal static bool initializedFlag;
 
-    internal static bool ef;
+    internal static bool nativeInitialized;
 
-    internal static bool ej;
+    internal static bool nativeInitializedByModule;
 
-    internal static int eg;
+    internal static int initializedDomainCount;
 
-    internal unsafe static void* eo;
+    internal unsafe static void* __onexitbegin_m;
 
-    internal unsafe static void* ep;
+    internal unsafe static void* __onexitend_m;
 
-    internal static uint en;
+    internal static uint __exit_list_size_m;
 
     internal static uint __native_dllmain_reason = uint.MaxValue;
 
@@ -40,28 +40,28 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool jg()
+    internal static bool HasPerProcessPart()
     {
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool jh()
+    internal static bool HasNativeInitializers()
     {
         return false;
     }
 
-    internal static void jk()
+    internal static void InitializePerProcess()
     {
         if (NeedsNativeInitialization())
         {
             _initatexit_m();
-            ed = true;
-            ee = true;
+            perProcessInitialized = true;
+            initializedFlag = true;
         }
     }
 
-    internal unsafe static void jy(LanguageSupport* self)
+    internal unsafe static void InitializeAppDomain(LanguageSupport* self)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (isDefaultDomain)
@@ -73,23 +73,23 @@ internal partial class Module1
         RegisterUnloadEvents(self);
     }
 
-    internal unsafe static void kb()
+    internal unsafe static void RunProcessExitCallbacks()
     {
         ExitCallback(null);
     }
 
-    internal unsafe static void ko(object value)
+    internal unsafe static void AllocateLockHandle(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
-    internal static object kp()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
     }
 
-    internal unsafe static void kq()
+    internal unsafe static void FreeLockHandle()
     {
         ((GCHandle)GetLockHandle()).Free();
         lockHandle = null;
@@ -102,7 +102,7 @@ internal partial class Module1
 
     internal unsafe static void _exit_callback()
     {
-        CallExitFunctions(ref eo, ref ep);
+        CallExitFunctions(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     // Calls an exit table's functions in reverse order, frees the table, and

@@ -5,15 +5,15 @@ using System.Text;
 
 internal partial class Module1
 {
-    internal static int bk;
+    internal static int loggerRegistered;
 
-    internal unsafe static std.h* fn(std.h* self, ushort* _Ptr, uint _Count)
+    internal unsafe static std.h* AssignWString(std.h* self, ushort* _Ptr, uint _Count)
     {
         uint capacity = (uint)(*(int*)((nint)self + 20));
         ushort* data = 8u <= capacity ? *(ushort**)self : (ushort*)self;
         if (IsInsideWString(self, _Ptr))
         {
-            return fn(self, self, (uint)(((nint)_Ptr - (nint)data) >> 1), _Count);
+            return AssignWString(self, self, (uint)(((nint)_Ptr - (nint)data) >> 1), _Count);
         }
         if (capacity < _Count)
         {
@@ -32,7 +32,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static std.h* fn(std.h* self, std.h* _Right, uint _Roff, uint _Count)
+    internal unsafe static std.h* AssignWString(std.h* self, std.h* _Right, uint _Roff, uint _Count)
     {
         uint count = (uint)(*(int*)((nint)_Right + 16)) - _Roff;
         if (_Count < count)
@@ -42,7 +42,7 @@ internal partial class Module1
         ushort* data = 8u <= (uint)(*(int*)((nint)_Right + 20)) ? *(ushort**)_Right : (ushort*)_Right;
         if (self != _Right)
         {
-            return fn(self, data + _Roff, count);
+            return AssignWString(self, data + _Roff, count);
         }
         memmove(data, data + _Roff, count * 2u);
         *(int*)((nint)self + 16) = (int)count;
@@ -50,7 +50,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static CommonManaged.CCommandWrapper* ge(CommonManaged.CCommandWrapper* self, ushort* i_sName, ushort* i_sDisplayName, ushort* i_sDescription)
+    internal unsafe static CommonManaged.CCommandWrapper* ConstructCommandWrapper(CommonManaged.CCommandWrapper* self, ushort* i_sName, ushort* i_sDisplayName, ushort* i_sDescription)
     {
         AllocateStringHandle((am*)((nint)self + 4));
         SetCommandValue((aa*)((nint)self + 4), new Ixdalin.BIS.CommonRequirementsImpl.Command(new string((char*)i_sName), new string((char*)i_sDisplayName), new string((char*)i_sDescription)));
@@ -58,7 +58,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool gc(ushort** sEncryptedPassword, std.h* sPassword)
+    internal unsafe static bool UnprotectPassword(ushort** sEncryptedPassword, std.h* sPassword)
     {
         byte[] password;
         try
@@ -78,12 +78,12 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool gb()
+    internal static bool ConcentratorAssemblyExists()
     {
         return AssemblyFileExists("BisBase.Core.dll");
     }
 
-    internal unsafe static void hd(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
+    internal unsafe static void DestroyPerformanceCounter(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
     {
         DestroyWString(GetCounterName(self));
     }

@@ -229,16 +229,16 @@ internal partial class Module1
             while (*(short*)end != 0);
         }
         length = (uint)((((nint)end - (nint)start) >> 1));
-        fn(i_sOutput, start, length);
+        AssignWString(i_sOutput, start, length);
         Marshal.FreeCoTaskMem(buffer);
     }
 
     internal unsafe static void UnregisterLogger()
     {
-        if (0 != bk)
+        if (0 != loggerRegistered)
         {
             Bis.Core.BisLogger.Instance.ClearDelegates();
-            bk = 0;
+            loggerRegistered = 0;
         }
     }
 
@@ -252,7 +252,7 @@ internal partial class Module1
         *(int*)((nint)self + 20) = 7;
         *(int*)((nint)self + 16) = 0;
         *(short*)self = 0;
-        fn(self, _Right, 0u, uint.MaxValue);
+        AssignWString(self, _Right, 0u, uint.MaxValue);
         return self;
     }
 
@@ -320,7 +320,7 @@ internal partial class Module1
         {
             if (memory != null)
             {
-                wrapper = ge(memory, i_sName, i_sDisplayName, i_sDescription);
+                wrapper = ConstructCommandWrapper(memory, i_sName, i_sDisplayName, i_sDescription);
             }
             else
             {
@@ -341,7 +341,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool DecryptPassword(ushort** sEncryptedPassword, std.h* sPassword)
     {
-        return gc(sEncryptedPassword, sPassword);
+        return UnprotectPassword(sEncryptedPassword, sPassword);
     }
 
     internal unsafe static Guid ToManagedGuid(_GUID* i_input)
@@ -353,7 +353,7 @@ internal partial class Module1
     internal unsafe static bool IsConcentratorDaGuid(_GUID* iGUID)
     {
         Guid guid;
-        if (true == gb())
+        if (true == ConcentratorAssemblyExists())
         {
             guid = ToManagedGuid(iGUID);
             return BisBase.Core.OPCDeclares.SoftingConcentrator.IsDaGuidWithConcentrator(guid);
@@ -443,7 +443,7 @@ internal partial class Module1
 
     internal unsafe static std.h* AssignWString(std.h* self, std.h* _Right)
     {
-        return fn(self, _Right, 0u, uint.MaxValue);
+        return AssignWString(self, _Right, 0u, uint.MaxValue);
     }
 
     [DebuggerStepThrough]
@@ -535,7 +535,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyBisSystem(BisPerformanceCountersWrapper.CBisSystem* self)
     {
-        hd((BisPerformanceCountersWrapper.CBisPerformanceCounter*)self);
+        DestroyPerformanceCounter((BisPerformanceCountersWrapper.CBisPerformanceCounter*)self);
     }
 
     internal unsafe static void SystemNewParaServerRequests(BisPerformanceCountersWrapper.CBisSystem* self)
@@ -1184,7 +1184,7 @@ internal partial class Module1
 
     internal unsafe static void DestroyBisConnections(BisPerformanceCountersWrapper.CBisConnections* self)
     {
-        hd((BisPerformanceCountersWrapper.CBisPerformanceCounter*)self);
+        DestroyPerformanceCounter((BisPerformanceCountersWrapper.CBisPerformanceCounter*)self);
     }
 
     internal unsafe static void ConnectionsNewOpcInput(BisPerformanceCountersWrapper.CBisConnections* self)
@@ -1356,7 +1356,7 @@ internal partial class Module1
     internal static bool NeedsNativeInitialization()
     {
         int needed;
-        if ((jg() && !ed) || (jh() && !ef && __native_startup_state == __enative_startup_state.__uninitialized))
+        if ((HasPerProcessPart() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized))
         {
             needed = 1;
         }
@@ -1370,7 +1370,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return ee;
+        return initializedFlag;
     }
 
     internal static void ResetInitialized()
@@ -1412,7 +1412,7 @@ internal partial class Module1
     internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* self)
     {
         SetStringHandle((am*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        jk();
+        InitializePerProcess();
     }
 
     [DebuggerStepThrough]
@@ -1433,14 +1433,14 @@ internal partial class Module1
     internal unsafe static int ExitCallback(void* cookie)
     {
         _exit_callback();
-        ed = false;
-        if (ej)
+        perProcessInitialized = false;
+        if (nativeInitializedByModule)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            ej = false;
+            nativeInitializedByModule = false;
         }
-        ef = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -1451,11 +1451,11 @@ internal partial class Module1
     {
         if (initialized != 0 && Interlocked.Exchange(ref uninitialized, 1) == 0)
         {
-            bool lastReference = Interlocked.Decrement(ref eg) == 0;
+            bool lastReference = Interlocked.Decrement(ref initializedDomainCount) == 0;
             RunAppExitCallbacks();
             if (lastReference)
             {
-                kb();
+                RunProcessExitCallbacks();
             }
         }
     }
@@ -1467,11 +1467,11 @@ internal partial class Module1
     {
         try
         {
-            bool lastReference = Interlocked.Decrement(ref eg) == 0;
+            bool lastReference = Interlocked.Decrement(ref initializedDomainCount) == 0;
             RunAppExitCallbacks();
             if (lastReference)
             {
-                kb();
+                RunProcessExitCallbacks();
             }
         }
         catch (Exception nestedException)
@@ -1513,10 +1513,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref eg);
+                Interlocked.Increment(ref initializedDomainCount);
                 incremented = true;
             }
-            jy(self);
+            InitializeAppDomain(self);
         }
         catch (Exception error)
         {
@@ -1596,7 +1596,7 @@ internal partial class Module1
     internal unsafe static void SetLock(object value)
     {
         lockHandle = null;
-        ko(value);
+        AllocateLockHandle(value);
     }
 
     [SecuritySafeCritical]
@@ -1605,7 +1605,7 @@ internal partial class Module1
     internal static bool IsLockCreated()
     {
         int created;
-        if (kp() == null)
+        if (GetLockObject() == null)
         {
             created = 0;
         }
@@ -1635,7 +1635,7 @@ internal partial class Module1
         lockCount--;
         if (lockCount == 0)
         {
-            kq();
+            FreeLockHandle();
         }
     }
 
@@ -1664,9 +1664,9 @@ internal partial class Module1
         if (EnsureLock() == expected)
         {
             IntPtr table = Marshal.AllocHGlobal(128);
-            eo = (delegate*<void>*)EncodePointer(table.ToPointer());
-            ep = eo;
-            en = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(table.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32u;
             result = 1;
         }
         else

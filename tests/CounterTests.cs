@@ -22,14 +22,14 @@ public unsafe class CounterTests
     {
         List<string> errors = new List<string>();
         BisLogger.Instance.AddDelegate(errors.Add);
-        Module1.bk = 0;
+        Module1.loggerRegistered = 0;
         Module1.UnregisterLogger();
         BisLogger.Instance.WriteError("kept {0}", 1);
-        Module1.bk = 1;
+        Module1.loggerRegistered = 1;
         Module1.UnregisterLogger();
         BisLogger.Instance.WriteError("cleared", new object[0]);
         Assert.Equal(new[] { "kept 1" }, errors);
-        Assert.Equal(0, Module1.bk);
+        Assert.Equal(0, Module1.loggerRegistered);
     }
 
     [Fact]

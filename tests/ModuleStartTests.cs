@@ -14,7 +14,7 @@ public unsafe class ModuleStartTests
     public void ModuleStartsOnFirstUseAndUnloadsOnce()
     {
         Assert.Equal(1, Module1.initialized);
-        Assert.True(Module1.ed);
+        Assert.True(Module1.perProcessInitialized);
         Assert.True(Module1.IsLockCreated());
         void** end = (void**)Module1.DecodePointer(Module1.__onexitend_app_domain);
         end[0] = Module1.EncodePointer((delegate*<void>)&First);
@@ -24,7 +24,7 @@ public unsafe class ModuleStartTests
         Module1.OnDomainUnload(null, EventArgs.Empty);
         Assert.Equal(new[] { "second", "first" }, calls);
         Assert.Equal(1, Module1.uninitialized);
-        Assert.False(Module1.ed);
+        Assert.False(Module1.perProcessInitialized);
         Assert.Equal(0, Module1.lockCount);
         Assert.False(Module1.IsLockCreated());
 

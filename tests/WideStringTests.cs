@@ -65,7 +65,7 @@ public unsafe class WideStringTests
         byte* buffer = stackalloc byte[24];
         std.h* text = Module1.ConstructWString((std.h*)buffer);
         Module1.ToWString("Zone 3: Treppenhaus", text);
-        Module1.fn(text, *(ushort**)text + 8, 11u);
+        Module1.AssignWString(text, *(ushort**)text + 8, 11u);
         Assert.Equal("Treppenhaus", Read(text));
         Module1.DestroyWString(text);
     }
