@@ -31,7 +31,7 @@ internal static class Example
                 Module1.AddCommandParameter(wrapper, (ushort*)parameter, (ushort*)parameter, (ushort*)parameter, (ushort*)value);
             }
         }
-        Command command = (Command)Module1.GetCommandValue((aa*)((nint)wrapper + 4));
+        Command command = (Command)Module1.GetCommandValue((CommandHandle*)((nint)wrapper + 4));
         Console.WriteLine($"Command {command.Name} ({command.DisplayName}): {command.Description}");
         Console.WriteLine($"  address {command.Address}, OPC server class {command.OpcServerClass}");
         foreach (var parameter in command.Parameters)
@@ -70,8 +70,8 @@ internal static class Example
         }
         *(int*)(counter + 4) = instanceId;
         counter[8] = 1;
-        Module1.ConstructWString((std.h*)(counter + 12));
-        Module1.ToWString(name, (std.h*)(counter + 12));
+        Module1.ConstructWString((std.wstring*)(counter + 12));
+        Module1.ToWString(name, (std.wstring*)(counter + 12));
         return counter;
     }
 }

@@ -7,7 +7,7 @@ internal partial class Module1
 {
     internal static int loggerRegistered;
 
-    internal unsafe static std.h* AssignWString(std.h* self, ushort* _Ptr, uint _Count)
+    internal unsafe static std.wstring* AssignWString(std.wstring* self, ushort* _Ptr, uint _Count)
     {
         uint capacity = (uint)(*(int*)((nint)self + 20));
         ushort* data = 8u <= capacity ? *(ushort**)self : (ushort*)self;
@@ -32,7 +32,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static std.h* AssignWString(std.h* self, std.h* _Right, uint _Roff, uint _Count)
+    internal unsafe static std.wstring* AssignWString(std.wstring* self, std.wstring* _Right, uint _Roff, uint _Count)
     {
         uint count = (uint)(*(int*)((nint)_Right + 16)) - _Roff;
         if (_Count < count)
@@ -52,13 +52,13 @@ internal partial class Module1
 
     internal unsafe static CommonManaged.CCommandWrapper* ConstructCommandWrapper(CommonManaged.CCommandWrapper* self, ushort* i_sName, ushort* i_sDisplayName, ushort* i_sDescription)
     {
-        AllocateStringHandle((am*)((nint)self + 4));
-        SetCommandValue((aa*)((nint)self + 4), new Ixdalin.BIS.CommonRequirementsImpl.Command(new string((char*)i_sName), new string((char*)i_sDisplayName), new string((char*)i_sDescription)));
+        AllocateStringHandle((StringHandle*)((nint)self + 4));
+        SetCommandValue((CommandHandle*)((nint)self + 4), new Ixdalin.BIS.CommonRequirementsImpl.Command(new string((char*)i_sName), new string((char*)i_sDisplayName), new string((char*)i_sDescription)));
         return self;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool UnprotectPassword(ushort** sEncryptedPassword, std.h* sPassword)
+    internal unsafe static bool UnprotectPassword(ushort** sEncryptedPassword, std.wstring* sPassword)
     {
         byte[] password;
         try

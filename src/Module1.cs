@@ -211,7 +211,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _com_issue_error(int p0);
 
-    internal unsafe static void ToWString(string i_sInput, std.h* i_sOutput)
+    internal unsafe static void ToWString(string i_sInput, std.wstring* i_sOutput)
     {
         ushort* end;
         ushort* start;
@@ -247,7 +247,7 @@ internal partial class Module1
     }
 
     [SpecialName]
-    internal unsafe static std.h* ConstructWString(std.h* self, std.h* _Right)
+    internal unsafe static std.wstring* ConstructWString(std.wstring* self, std.wstring* _Right)
     {
         *(int*)((nint)self + 20) = 7;
         *(int*)((nint)self + 16) = 0;
@@ -256,7 +256,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static std.h* ConstructWString(std.h* self)
+    internal unsafe static std.wstring* ConstructWString(std.wstring* self)
     {
         *(int*)((nint)self + 20) = 7;
         *(int*)((nint)self + 16) = 0;
@@ -264,7 +264,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static void DestroyWString(std.h* self)
+    internal unsafe static void DestroyWString(std.wstring* self)
     {
         if (8u <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -276,7 +276,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IsInsideWString(std.h* self, ushort* _Ptr)
+    internal unsafe static bool IsInsideWString(std.wstring* self, ushort* _Ptr)
     {
         if (_Ptr != null)
         {
@@ -339,7 +339,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool DecryptPassword(ushort** sEncryptedPassword, std.h* sPassword)
+    internal unsafe static bool DecryptPassword(ushort** sEncryptedPassword, std.wstring* sPassword)
     {
         return UnprotectPassword(sEncryptedPassword, sPassword);
     }
@@ -371,14 +371,14 @@ internal partial class Module1
     {
         string address;
         address = new string((char*)i_sAddress);
-        GetCommandValue((aa*)((nint)self + 4)).Address = address;
+        GetCommandValue((CommandHandle*)((nint)self + 4)).Address = address;
     }
 
     internal unsafe static void SetCommandOpcServerClass(CommonManaged.CCommandWrapper* self, ushort* i_sOPCServerClass)
     {
         string serverClass;
         serverClass = new string((char*)i_sOPCServerClass);
-        ((Ixdalin.BIS.CommonRequirementsImpl.Command)GetCommandValue((aa*)((nint)self + 4))).OpcServerClass = serverClass;
+        ((Ixdalin.BIS.CommonRequirementsImpl.Command)GetCommandValue((CommandHandle*)((nint)self + 4))).OpcServerClass = serverClass;
     }
 
     internal unsafe static void AddCommandParameter(CommonManaged.CCommandWrapper* self, ushort* i_sName, ushort* i_sDisplayName, ushort* i_sDescription, ushort* i_sValue)
@@ -390,15 +390,15 @@ internal partial class Module1
         displayName = new string((char*)i_sDisplayName);
         description = new string((char*)i_sDescription);
         value = new string((char*)i_sValue);
-        GetCommandValue((aa*)((nint)self + 4)).AddParameter(name, displayName, description, Ixdalin.BIS.CommonRequirementsInterfaces.CommandParameterType.String, value);
+        GetCommandValue((CommandHandle*)((nint)self + 4)).AddParameter(name, displayName, description, Ixdalin.BIS.CommonRequirementsInterfaces.CommandParameterType.String, value);
     }
 
-    internal unsafe static void ResetCommandHandle(msclr.z* self, Ixdalin.BIS.CommonRequirementsImpl.CommandValue _new_ptr)
+    internal unsafe static void ResetCommandHandle(msclr.auto_gcroot* self, Ixdalin.BIS.CommonRequirementsImpl.CommandValue _new_ptr)
     {
-        if ((object)GetCommandValue((aa*)self) != (object)_new_ptr)
+        if ((object)GetCommandValue((CommandHandle*)self) != (object)_new_ptr)
         {
             int hasValue;
-            if (null == (object)GetCommandValue((aa*)self))
+            if (null == (object)GetCommandValue((CommandHandle*)self))
             {
                 hasValue = 0;
             }
@@ -409,19 +409,19 @@ internal partial class Module1
             if (1 == hasValue)
             {
                 IDisposable disposable;
-                disposable = (object)GetCommandValue((aa*)self) as IDisposable;
+                disposable = (object)GetCommandValue((CommandHandle*)self) as IDisposable;
                 if (null != disposable)
                 {
                     disposable.Dispose();
                 }
             }
-            SetCommandValue((aa*)self, _new_ptr);
+            SetCommandValue((CommandHandle*)self, _new_ptr);
         }
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeCommandHandle(aa* self)
+    internal unsafe static void FreeCommandHandle(CommandHandle* self)
     {
         IntPtr pointer;
         GCHandle handle;
@@ -432,7 +432,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Ixdalin.BIS.CommonRequirementsImpl.CommandValue GetCommandValue(aa* self)
+    internal unsafe static Ixdalin.BIS.CommonRequirementsImpl.CommandValue GetCommandValue(CommandHandle* self)
     {
         IntPtr pointer;
         GCHandle handle;
@@ -441,14 +441,14 @@ internal partial class Module1
         return (Ixdalin.BIS.CommonRequirementsImpl.CommandValue)handle.Target;
     }
 
-    internal unsafe static std.h* AssignWString(std.h* self, std.h* _Right)
+    internal unsafe static std.wstring* AssignWString(std.wstring* self, std.wstring* _Right)
     {
         return AssignWString(self, _Right, 0u, uint.MaxValue);
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static aa* SetCommandValue(aa* self, Ixdalin.BIS.CommonRequirementsImpl.CommandValue value)
+    internal unsafe static CommandHandle* SetCommandValue(CommandHandle* self, Ixdalin.BIS.CommonRequirementsImpl.CommandValue value)
     {
         IntPtr pointer;
         GCHandle handle;
@@ -458,7 +458,7 @@ internal partial class Module1
         return self;
     }
 
-    internal unsafe static void DestroyString(std.g* self)
+    internal unsafe static void DestroyString(std.@string* self)
     {
         if (16u <= (uint)(*(int*)((nint)self + 20)))
         {
@@ -469,20 +469,20 @@ internal partial class Module1
         *(sbyte*)self = 0;
     }
 
-    internal unsafe static void DestroyMarshalContext(msclr.interop.details.ag* self)
+    internal unsafe static void DestroyMarshalContext(msclr.interop.details.context_node* self)
     {
         FreeNative(*(void**)self);
     }
 
     internal unsafe static void DestroyPerformanceCountersEx(BisPerformanceCountersWrapper.CBisPerformanceCountersEx* self)
     {
-        DestroyWString((std.h*)self);
+        DestroyWString((std.wstring*)self);
     }
 
     [SpecialName]
     internal unsafe static BisPerformanceCountersWrapper.CBisPerformanceCountersEx* CopyPerformanceCountersEx(BisPerformanceCountersWrapper.CBisPerformanceCountersEx* self, BisPerformanceCountersWrapper.CBisPerformanceCountersEx* other)
     {
-        ConstructWString((std.h*)self, (std.h*)other);
+        ConstructWString((std.wstring*)self, (std.wstring*)other);
         return self;
     }
 
@@ -500,9 +500,9 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static std.h* GetCounterName(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
+    internal unsafe static std.wstring* GetCounterName(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
     {
-        std.h* name = (std.h*)((nint)self + 12);
+        std.wstring* name = (std.wstring*)((nint)self + 12);
         return name;
     }
 
@@ -1271,9 +1271,9 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static std.h* GetInstanceName(BisPerformanceCountersWrapper.CBisPerformanceCountersEx* self)
+    internal unsafe static std.wstring* GetInstanceName(BisPerformanceCountersWrapper.CBisPerformanceCountersEx* self)
     {
-        std.h* name = (std.h*)self;
+        std.wstring* name = (std.wstring*)self;
         return name;
     }
 
@@ -1411,7 +1411,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* self)
     {
-        SetStringHandle((am*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetStringHandle((StringHandle*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializePerProcess();
     }
 
@@ -1419,7 +1419,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void RegisterUnloadEvents(LanguageSupport* self)
     {
-        SetStringHandle((am*)self, "The C++ module failed to load during registration for the unload events.\n");
+        SetStringHandle((StringHandle*)self, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(OnDomainUnload);
     }
 
@@ -1487,14 +1487,14 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static LanguageSupport* ConstructLanguageSupport(LanguageSupport* self)
     {
-        AllocateStringHandle((am*)self);
+        AllocateStringHandle((StringHandle*)self);
         return self;
     }
 
     [SecurityCritical]
     internal unsafe static void DestroyLanguageSupport(LanguageSupport* self)
     {
-        FreeStringHandle((am*)self);
+        FreeStringHandle((StringHandle*)self);
     }
 
     [SecurityCritical]
@@ -1506,7 +1506,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetStringHandle((am*)self, "The C++ module failed to load.\n");
+            SetStringHandle((StringHandle*)self, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -1524,7 +1524,7 @@ internal partial class Module1
             {
                 CleanupAfterFailure(self, error);
             }
-            ThrowModuleLoadException(GetStringHandle((am*)self), error);
+            ThrowModuleLoadException(GetStringHandle((StringHandle*)self), error);
         }
         catch
         {
@@ -1532,13 +1532,13 @@ internal partial class Module1
             {
                 CleanupAfterFailure(self, (Exception)null);
             }
-            ThrowModuleLoadException(GetStringHandle((am*)self), (Exception)null);
+            ThrowModuleLoadException(GetStringHandle((StringHandle*)self), (Exception)null);
         }
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static am* AllocateStringHandle(am* self)
+    internal unsafe static StringHandle* AllocateStringHandle(StringHandle* self)
     {
         IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
         *(int*)self = pointer.ToInt32();
@@ -1547,7 +1547,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeStringHandle(am* self)
+    internal unsafe static void FreeStringHandle(StringHandle* self)
     {
         IntPtr pointer;
         GCHandle handle;
@@ -1559,7 +1559,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static am* SetStringHandle(am* self, string value)
+    internal unsafe static StringHandle* SetStringHandle(StringHandle* self, string value)
     {
         IntPtr pointer;
         GCHandle handle;
@@ -1570,7 +1570,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static string GetStringHandle(am* self)
+    internal unsafe static string GetStringHandle(StringHandle* self)
     {
         IntPtr pointer;
         GCHandle handle;

@@ -5,13 +5,13 @@ namespace std
 {
     // std::wstring: 8-wchar buffer or heap pointer at 0, size at +16, capacity at +20.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct h
+    internal struct wstring
     {
     }
 
     // std::string: 16-char buffer or heap pointer at 0, size at +16, capacity at +20.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct g
+    internal struct @string
     {
     }
 
@@ -23,9 +23,9 @@ namespace std
 
 namespace msclr
 {
-    // auto_gcroot of a CommandValue: holds an aa.
+    // auto_gcroot of a CommandValue: holds a CommandHandle.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct z
+    internal struct auto_gcroot
     {
     }
 }
@@ -34,7 +34,7 @@ namespace msclr.interop.details
 {
     // Marshal context node: native buffer pointer at 0.
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct ag
+    internal struct context_node
     {
     }
 }
@@ -46,7 +46,7 @@ namespace CommonManaged
     {
     }
 
-    // The command wrapper: its msclr.z at +4.
+    // The command wrapper: its msclr.auto_gcroot at +4.
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct CCommandWrapper
     {
@@ -102,17 +102,17 @@ internal struct _EXCEPTION_POINTERS
 
 // gcroot of a CommandValue: its GCHandle as an int at 0.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct aa
+internal struct CommandHandle
 {
 }
 
 // gcroot of a string: its GCHandle as an int at 0.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct am
+internal struct StringHandle
 {
 }
 
-// An am at 0: the message of a failed module load.
+// A StringHandle at 0: the message of a failed module load.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LanguageSupport
 {

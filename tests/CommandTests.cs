@@ -19,7 +19,7 @@ public unsafe class CommandTests
             Module1.AddCommandParameter(wrapper, (ushort*)name, (ushort*)displayName, (ushort*)description, (ushort*)value);
         }
 
-        aa* handle = (aa*)((nint)wrapper + 4);
+        CommandHandle* handle = (CommandHandle*)((nint)wrapper + 4);
         Command command = (Command)Module1.GetCommandValue(handle);
         Assert.Equal(("OpenDoor", "Open door", "Opens door 7"), (command.Name, command.DisplayName, command.Description));
         Assert.Equal("Door.7.Open", command.Address);
@@ -27,7 +27,7 @@ public unsafe class CommandTests
         Assert.Equal(("Duration", "Duration (s)", "How long it stays open", CommandParameterType.String, (object)"5"), Assert.Single(command.Parameters));
 
         CommandValue other = new CommandValue();
-        Module1.ResetCommandHandle((msclr.z*)handle, other);
+        Module1.ResetCommandHandle((msclr.auto_gcroot*)handle, other);
         Assert.Same(other, Module1.GetCommandValue(handle));
         Module1.FreeCommandHandle(handle);
         Assert.Equal(0, *(int*)handle);

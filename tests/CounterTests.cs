@@ -12,8 +12,8 @@ public unsafe class CounterTests
     {
         *(int*)(counter + 4) = instanceId;
         counter[8] = 1;
-        Module1.ConstructWString((std.h*)(counter + 12));
-        Module1.ToWString("Counter " + instanceId, (std.h*)(counter + 12));
+        Module1.ConstructWString((std.wstring*)(counter + 12));
+        Module1.ToWString("Counter " + instanceId, (std.wstring*)(counter + 12));
         return counter;
     }
 

@@ -5,7 +5,7 @@ using Xunit;
 
 public unsafe class PasswordTests
 {
-    private static bool Decrypt(string encrypted, std.h* password)
+    private static bool Decrypt(string encrypted, std.wstring* password)
     {
         fixed (char* text = encrypted)
         {
@@ -18,7 +18,7 @@ public unsafe class PasswordTests
     public void ProtectedPasswordComesBackWhole()
     {
         byte* buffer = stackalloc byte[24];
-        std.h* password = Module1.ConstructWString((std.h*)buffer);
+        std.wstring* password = Module1.ConstructWString((std.wstring*)buffer);
         string encrypted = Convert.ToBase64String(ProtectedData.Protect(Encoding.Unicode.GetBytes("Zutritt-Ä7!"), null, DataProtectionScope.LocalMachine));
         Assert.True(Decrypt(encrypted, password));
         Assert.Equal("Zutritt-Ä7!", WideStringTests.Read(password));
@@ -29,7 +29,7 @@ public unsafe class PasswordTests
     public void TextThatIsNotBase64OrDoesNotDecryptLeavesThePassword()
     {
         byte* buffer = stackalloc byte[24];
-        std.h* password = Module1.ConstructWString((std.h*)buffer);
+        std.wstring* password = Module1.ConstructWString((std.wstring*)buffer);
         Module1.ToWString("old", password);
         Assert.False(Decrypt("not base64!", password));
         Assert.False(Decrypt(Convert.ToBase64String(new byte[64]), password));

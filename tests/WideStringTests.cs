@@ -3,7 +3,7 @@ using Xunit;
 public unsafe class WideStringTests
 {
     // The text of a native std::wstring, checked for its zero terminator.
-    internal static string Read(std.h* text)
+    internal static string Read(std.wstring* text)
     {
         int size = *(int*)((nint)text + 16);
         char* data = 8 <= *(int*)((nint)text + 20) ? *(char**)text : (char*)text;
@@ -16,8 +16,8 @@ public unsafe class WideStringTests
     {
         byte* shortBuffer = stackalloc byte[24];
         byte* longBuffer = stackalloc byte[24];
-        std.h* shortText = Module1.ConstructWString((std.h*)shortBuffer);
-        std.h* longText = Module1.ConstructWString((std.h*)longBuffer);
+        std.wstring* shortText = Module1.ConstructWString((std.wstring*)shortBuffer);
+        std.wstring* longText = Module1.ConstructWString((std.wstring*)longBuffer);
         Module1.ToWString("Tür 7", shortText);
         Module1.ToWString("Haupteingang Gebäude B", longText);
         Assert.Equal("Tür 7", Read(shortText));
@@ -43,10 +43,10 @@ public unsafe class WideStringTests
         byte* sourceBuffer = stackalloc byte[24];
         byte* copyBuffer = stackalloc byte[24];
         byte* assignedBuffer = stackalloc byte[24];
-        std.h* source = Module1.ConstructWString((std.h*)sourceBuffer);
+        std.wstring* source = Module1.ConstructWString((std.wstring*)sourceBuffer);
         Module1.ToWString("Melder 12", source);
-        std.h* copy = Module1.ConstructWString((std.h*)copyBuffer, source);
-        std.h* assigned = Module1.ConstructWString((std.h*)assignedBuffer);
+        std.wstring* copy = Module1.ConstructWString((std.wstring*)copyBuffer, source);
+        std.wstring* assigned = Module1.ConstructWString((std.wstring*)assignedBuffer);
         Module1.ToWString("kurz", assigned);
         Assert.Equal("Melder 12", Read(copy));
         Assert.Equal("Melder 12", Read(Module1.AssignWString(assigned, source)));
@@ -63,7 +63,7 @@ public unsafe class WideStringTests
     public void AssigningFromInsideItselfKeepsThatPart()
     {
         byte* buffer = stackalloc byte[24];
-        std.h* text = Module1.ConstructWString((std.h*)buffer);
+        std.wstring* text = Module1.ConstructWString((std.wstring*)buffer);
         Module1.ToWString("Zone 3: Treppenhaus", text);
         Module1.AssignWString(text, *(ushort**)text + 8, 11u);
         Assert.Equal("Treppenhaus", Read(text));
