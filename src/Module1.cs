@@ -220,13 +220,13 @@ internal partial class Module1
         buffer = Marshal.StringToCoTaskMemUni(i_sInput);
         start = (ushort*)buffer.ToPointer();
         end = start;
-        if (*(short*)start != 0)
+        if (*start != 0)
         {
             do
             {
-                end = (ushort*)end + 1;
+                end++;
             }
-            while (*(short*)end != 0);
+            while (*end != 0);
         }
         length = (uint)((((nint)end - (nint)start) >> 1));
         AssignWString(i_sOutput, start, length);
@@ -353,7 +353,7 @@ internal partial class Module1
     internal unsafe static bool IsConcentratorDaGuid(_GUID* iGUID)
     {
         Guid guid;
-        if (true == ConcentratorAssemblyExists())
+        if (ConcentratorAssemblyExists())
         {
             guid = ToManagedGuid(iGUID);
             return BisBase.Core.OPCDeclares.SoftingConcentrator.IsDaGuidWithConcentrator(guid);
@@ -395,21 +395,11 @@ internal partial class Module1
 
     internal unsafe static void ResetCommandHandle(msclr.auto_gcroot* self, Ixdalin.BIS.CommonRequirementsImpl.CommandValue _new_ptr)
     {
-        if ((object)GetCommandValue((CommandHandle*)self) != (object)_new_ptr)
+        if (GetCommandValue((CommandHandle*)self) != _new_ptr)
         {
-            int hasValue;
-            if (null == (object)GetCommandValue((CommandHandle*)self))
+            if (null != GetCommandValue((CommandHandle*)self))
             {
-                hasValue = 0;
-            }
-            else
-            {
-                hasValue = 1;
-            }
-            if (1 == hasValue)
-            {
-                IDisposable disposable;
-                disposable = (object)GetCommandValue((CommandHandle*)self) as IDisposable;
+                IDisposable disposable = GetCommandValue((CommandHandle*)self) as IDisposable;
                 if (null != disposable)
                 {
                     disposable.Dispose();
@@ -489,21 +479,18 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool HasCounter(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
     {
-        bool result = *(byte*)((nint)self + 8) != 0;
-        return result;
+        return *(byte*)((nint)self + 8) != 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool IsCounterEnabled(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
     {
-        bool result = (*(byte*)((nint)self + 8) & (BisPerformanceCounters.Common.CommonSettings.PerformaceCountersEnabled ? 1 : 0)) != 0;
-        return result;
+        return (*(byte*)((nint)self + 8) & (BisPerformanceCounters.Common.CommonSettings.PerformaceCountersEnabled ? 1 : 0)) != 0;
     }
 
     internal unsafe static std.wstring* GetCounterName(BisPerformanceCountersWrapper.CBisPerformanceCounter* self)
     {
-        std.wstring* name = (std.wstring*)((nint)self + 12);
-        return name;
+        return (std.wstring*)((nint)self + 12);
     }
 
     internal unsafe static BisPerformanceCountersWrapper.CBool* InitBool(BisPerformanceCountersWrapper.CBool* self)
@@ -515,17 +502,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool BoolEquals(BisPerformanceCountersWrapper.CBool* self, [MarshalAs(UnmanagedType.U1)] bool i_iOther)
     {
-        int equal;
-        if ((i_iOther ? 1 : 0) == *(byte*)self)
-        {
-            equal = 1;
-        }
-        else
-        {
-            equal = 0;
-        }
-        bool result = equal != 0;
-        return result;
+        return (i_iOther ? 1 : 0) == *(byte*)self;
     }
 
     internal unsafe static void SetBool(BisPerformanceCountersWrapper.CBool* self, [MarshalAs(UnmanagedType.U1)] bool i_bValue)
@@ -1273,8 +1250,7 @@ internal partial class Module1
 
     internal unsafe static std.wstring* GetInstanceName(BisPerformanceCountersWrapper.CBisPerformanceCountersEx* self)
     {
-        std.wstring* name = (std.wstring*)self;
-        return name;
+        return (std.wstring*)self;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1355,16 +1331,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static bool NeedsNativeInitialization()
     {
-        int needed;
-        if ((HasPerProcessPart() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized))
-        {
-            needed = 1;
-        }
-        else
-        {
-            needed = 0;
-        }
-        return 0 != needed;
+        return (HasPerProcessPart() && !perProcessInitialized) || (HasNativeInitializers() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1530,9 +1497,9 @@ internal partial class Module1
         {
             if (incremented)
             {
-                CleanupAfterFailure(self, (Exception)null);
+                CleanupAfterFailure(self, null);
             }
-            ThrowModuleLoadException(GetStringHandle((StringHandle*)self), (Exception)null);
+            ThrowModuleLoadException(GetStringHandle((StringHandle*)self), null);
         }
     }
 
@@ -1604,16 +1571,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockCreated()
     {
-        int created;
-        if (GetLockObject() == null)
-        {
-            created = 0;
-        }
-        else
-        {
-            created = 1;
-        }
-        return 0 != created;
+        return GetLockObject() != null;
     }
 
     [SecurityCritical]
@@ -1659,12 +1617,11 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_m()
     {
-        bool expected = true;
         int result;
-        if (EnsureLock() == expected)
+        if (EnsureLock())
         {
             IntPtr table = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)EncodePointer(table.ToPointer());
+            __onexitbegin_m = EncodePointer(table.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size_m = 32u;
             result = 1;
@@ -1681,11 +1638,10 @@ internal partial class Module1
     internal unsafe static int _initatexit_app_domain()
     {
         int result;
-        bool expected = true;
-        if (EnsureLock() == expected)
+        if (EnsureLock())
         {
             IntPtr table = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(table.ToPointer());
+            __onexitbegin_app_domain = EncodePointer(table.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
