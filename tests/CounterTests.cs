@@ -38,7 +38,7 @@ public unsafe class CounterTests
         BisCountersSystem counters = new BisCountersSystem();
         PerformanceCountersContainer.Register(11, counters);
         CommonSettings.PerformaceCountersEnabled = true;
-        byte* buffer = stackalloc byte[64];
+        byte* buffer = stackalloc byte[sizeof(CBisSystem)];
         CBisSystem* system = (CBisSystem*)LayOut(buffer, 11);
         Module1.SystemNewParaServerRequests(system);
         Module1.SystemAddParaServerClient(system);
@@ -83,7 +83,7 @@ public unsafe class CounterTests
         BisCountersConnections counters = new BisCountersConnections();
         PerformanceCountersContainer.Register(12, counters);
         CommonSettings.PerformaceCountersEnabled = true;
-        byte* buffer = stackalloc byte[44];
+        byte* buffer = stackalloc byte[sizeof(CBisConnections)];
         CBisConnections* connections = (CBisConnections*)LayOut(buffer, 12);
         Module1.ConnectionsNewOpcInput(connections);
         Module1.ConnectionsNewBisCommand(connections);
@@ -97,7 +97,7 @@ public unsafe class CounterTests
     {
         BisCountersConnections counters = new BisCountersConnections();
         PerformanceCountersContainer.Register(13, counters);
-        byte* buffer = stackalloc byte[44];
+        byte* buffer = stackalloc byte[sizeof(CBisConnections)];
         CBisConnections* connections = (CBisConnections*)LayOut(buffer, 13);
         CommonSettings.PerformaceCountersEnabled = false;
         Module1.ConnectionsNewBisCommand(connections);
@@ -114,7 +114,7 @@ public unsafe class CounterTests
         List<string> errors = new List<string>();
         BisLogger.Instance.AddDelegate(errors.Add);
         CommonSettings.PerformaceCountersEnabled = true;
-        byte* buffer = stackalloc byte[64];
+        byte* buffer = stackalloc byte[sizeof(CBisSystem)];
         CBisSystem* system = (CBisSystem*)LayOut(buffer, 14);
         Module1.SystemNewBisCommand(system);
         Module1.SystemNewBisCommand(system);

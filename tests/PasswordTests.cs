@@ -17,7 +17,7 @@ public unsafe class PasswordTests
     [Fact]
     public void ProtectedPasswordComesBackWhole()
     {
-        byte* buffer = stackalloc byte[24];
+        byte* buffer = stackalloc byte[sizeof(std.wstring)];
         std.wstring* password = Module1.ConstructWString((std.wstring*)buffer);
         string encrypted = Convert.ToBase64String(ProtectedData.Protect(Encoding.Unicode.GetBytes("Zutritt-Ä7!"), null, DataProtectionScope.LocalMachine));
         Assert.True(Decrypt(encrypted, password));
@@ -28,7 +28,7 @@ public unsafe class PasswordTests
     [Fact]
     public void TextThatIsNotBase64OrDoesNotDecryptLeavesThePassword()
     {
-        byte* buffer = stackalloc byte[24];
+        byte* buffer = stackalloc byte[sizeof(std.wstring)];
         std.wstring* password = Module1.ConstructWString((std.wstring*)buffer);
         Module1.ToWString("old", password);
         Assert.False(Decrypt("not base64!", password));

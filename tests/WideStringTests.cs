@@ -14,8 +14,8 @@ public unsafe class WideStringTests
     [Fact]
     public void ToWStringKeepsShortTextInPlaceAndLongTextOnTheHeap()
     {
-        byte* shortBuffer = stackalloc byte[24];
-        byte* longBuffer = stackalloc byte[24];
+        byte* shortBuffer = stackalloc byte[sizeof(std.wstring)];
+        byte* longBuffer = stackalloc byte[sizeof(std.wstring)];
         std.wstring* shortText = Module1.ConstructWString((std.wstring*)shortBuffer);
         std.wstring* longText = Module1.ConstructWString((std.wstring*)longBuffer);
         Module1.ToWString("Tür 7", shortText);
@@ -40,9 +40,9 @@ public unsafe class WideStringTests
     [Fact]
     public void CopiesEqualTheirSourceAndGrowAsNeeded()
     {
-        byte* sourceBuffer = stackalloc byte[24];
-        byte* copyBuffer = stackalloc byte[24];
-        byte* assignedBuffer = stackalloc byte[24];
+        byte* sourceBuffer = stackalloc byte[sizeof(std.wstring)];
+        byte* copyBuffer = stackalloc byte[sizeof(std.wstring)];
+        byte* assignedBuffer = stackalloc byte[sizeof(std.wstring)];
         std.wstring* source = Module1.ConstructWString((std.wstring*)sourceBuffer);
         Module1.ToWString("Melder 12", source);
         std.wstring* copy = Module1.ConstructWString((std.wstring*)copyBuffer, source);
@@ -62,7 +62,7 @@ public unsafe class WideStringTests
     [Fact]
     public void AssigningFromInsideItselfKeepsThatPart()
     {
-        byte* buffer = stackalloc byte[24];
+        byte* buffer = stackalloc byte[sizeof(std.wstring)];
         std.wstring* text = Module1.ConstructWString((std.wstring*)buffer);
         Module1.ToWString("Zone 3: Treppenhaus", text);
         Module1.AssignWString(text, *(ushort**)text + 8, 11u);
