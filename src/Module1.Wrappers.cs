@@ -52,6 +52,7 @@ internal partial class Module1
 
     internal unsafe static CommonManaged.CCommandWrapper* ConstructCommandWrapper(CommonManaged.CCommandWrapper* self, ushort* i_sName, ushort* i_sDisplayName, ushort* i_sDescription)
     {
+        // Both handle layouts are an int GCHandle at 0: the same empty handle serves the command.
         AllocateStringHandle((StringHandle*)((nint)self + 4));
         SetCommandValue((CommandHandle*)((nint)self + 4), new Ixdalin.BIS.CommonRequirementsImpl.Command(new string((char*)i_sName), new string((char*)i_sDisplayName), new string((char*)i_sDescription)));
         return self;
